@@ -1,0 +1,4 @@
+namespace Lannetra.AbsentTimes.Internal.Generated.Lx {
+    public class InternetRelayCredentials {
+    }
+}

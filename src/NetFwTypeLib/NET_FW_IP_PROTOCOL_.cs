@@ -1,0 +1,8 @@
+using System.Runtime.InteropServices;
+
+namespace NetFwTypeLib {
+    [TypeIdentifier("58fbcf7c-e7a9-467c-80b3-fc65e8fcca08", "NetFwTypeLib.NET_FW_IP_PROTOCOL_")]
+    public enum NET_FW_IP_PROTOCOL_ {
+        NET_FW_IP_PROTOCOL_TCP = 6
+    }
+}
