@@ -17,7 +17,7 @@ namespace Lannetra.Service.Intranet.SecureHttp.Tests
         [Theory]
         [InlineData("/pong", "/ping")]
         [InlineData("/split?guid=1&last=2", "/split?first={urlpart}")]
-        [InlineData("/a/b/url?url=x", "/{channel}/url?url={url}")]
+        [InlineData("/split?guid=a/b&next=c", "/split?guid={guid}&next={urlpart}")]
         [InlineData("/c/url?url=x/y", "/{channel}/url?url={url}")]
         [InlineData("/c/url?url=x?y", "/{channel}/url?url={url}")]
         [InlineData("/c/url?url=x&y", "/{channel}/url?url={url}")]
@@ -31,8 +31,8 @@ namespace Lannetra.Service.Intranet.SecureHttp.Tests
         public void LastValueInBracesKeepsSeparators()
         {
             Dictionary<string, string> parameters;
-            Assert.True(SecureHttpImpl.WebGetMatch("/c/url?url={a/b?c&d}", "/{channel}/url?url={url}", out parameters));
-            Assert.Equal("{a/b?c&d}", parameters["url"]);
+            Assert.True(SecureHttpImpl.WebGetMatch("/c/url?url={a/{b?c}&d}", "/{channel}/url?url={url}", out parameters));
+            Assert.Equal("{a/{b?c}&d}", parameters["url"]);
         }
     }
 }
