@@ -28,13 +28,14 @@ namespace Lannetra.Service.Intranet.SecureHttp.Tests
         }
 
         [Theory]
-        [InlineData("/test/hello?callback=cb(1)", 400)]
-        [InlineData("/unknown/hello", 400)]
-        [InlineData("/test/s-status", 400)]
-        [InlineData("/secure/unknown", 500)]
-        public void FailuresAnswerTheirStatus(string path, int status)
+        [InlineData("GET", "/test/hello?callback=cb(1)", 400)]
+        [InlineData("GET", "/unknown/hello", 400)]
+        [InlineData("GET", "/test/s-status", 400)]
+        [InlineData("POST", "/test/s-status", 400)]
+        [InlineData("GET", "/secure/unknown", 500)]
+        public void FailuresAnswerTheirStatus(string method, string path, int status)
         {
-            using (HttpWebResponse response = _fixture.Send("GET", path))
+            using (HttpWebResponse response = method == "POST" ? _fixture.Send("POST", "/post", path) : _fixture.Send("GET", path))
             {
                 Assert.Equal(status, (int)response.StatusCode);
             }

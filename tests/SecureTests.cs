@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text;
@@ -65,6 +66,12 @@ namespace Lannetra.Service.Intranet.SecureHttp.Tests
             string guid = FromJson<string>(_fixture.Get("/secure/split?first=" + Uri.EscapeDataString("/te")));
             Assert.Equal(guid, FromJson<string>(_fixture.Get("/secure/split?guid=" + guid + "&next=" + Uri.EscapeDataString("st/spl"))));
             Assert.Equal(new TestService().WebGet("/split"), _fixture.Get("/secure/split?guid=" + guid + "&last=it"));
+
+            guid = FromJson<string>(_fixture.Get("/secure/split?first=" + Uri.EscapeDataString("/test/s-")));
+            using (HttpWebResponse response = _fixture.Send("GET", "/secure/split?guid=" + guid + "&last=status"))
+            {
+                Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+            }
 
             guid = FromJson<string>(_fixture.Get("/secure/split?first=" + Uri.EscapeDataString("/secure/")));
             Assert.Contains("\"version\": \"7.3.1\"", _fixture.Get("/secure/split?guid=" + guid + "&last=ping"));

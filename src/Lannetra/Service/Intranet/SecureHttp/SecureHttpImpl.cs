@@ -443,7 +443,7 @@ namespace Lannetra.Service.Intranet.SecureHttp
                         content = WebGet(fullurl);
                         Mutex.WaitOne();
                     }
-                    else
+                    else if (!SecureHttpServer.AbortRequest(fullurl.Substring(1)))
                     {
                         content = SecureHttpServer.HandleServiceRequest(fullurl.Substring(1));
                     }

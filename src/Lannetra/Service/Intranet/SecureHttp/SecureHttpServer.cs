@@ -57,9 +57,8 @@ namespace Lannetra.Service.Intranet.SecureHttp {
                 private static string VerifyAndHandleRequest(HttpListenerContext context) {
                     string result = null;
                     try {
-                        string url = context.Request.RawUrl.Substring(1);
+                        string url = ExtractUrlFromPost(context, context.Request.RawUrl.Substring(1));
                         if (!AbortRequest(url)) {
-                            url = ExtractUrlFromPost(context, url);
                             result = HandleServiceRequest(url);
                         }
                     } catch (System.Web.HttpException exc) {
@@ -86,7 +85,7 @@ namespace Lannetra.Service.Intranet.SecureHttp {
                     return url;
                 }
 
-                private static bool AbortRequest(string url) {
+                internal static bool AbortRequest(string url) {
                     // /secure/ status requests are allowed without opening a secure connection
                     bool abort = false;
                     int striche = url.IndexOf("/", StringComparison.Ordinal);
