@@ -51,6 +51,7 @@ namespace Lannetra.Service.Intranet.SecureHttp
                         catch (Exception ex)
                         {
                             _log.Error(CultureInfo.InvariantCulture, "exception while processing a request, retrying. ", ex);
+                            context.Response.Abort();
                         }
                     }, context);
                 }

@@ -25,7 +25,9 @@ namespace Lannetra.Service.Intranet.SecureHttp {
             }
             string result = VerifyAndHandleRequest(context);
             if (String.IsNullOrEmpty(result)) {
-                        WriteFailure(context);
+                        if (context.Response.StatusCode == 200) {
+                            WriteFailure(context);
+                        }
                         return;
                     }
                     WriteSuccess(context, result);
