@@ -440,8 +440,14 @@ namespace Lannetra.Service.Intranet.SecureHttp
                     {
                         fullurl = fullurl.Substring(7);
                         Mutex.ReleaseMutex();
-                        content = WebGet(fullurl);
-                        Mutex.WaitOne();
+                        try
+                        {
+                            content = WebGet(fullurl);
+                        }
+                        finally
+                        {
+                            Mutex.WaitOne();
+                        }
                     }
                     else if (!SecureHttpServer.AbortRequest(fullurl.Substring(1)))
                     {
