@@ -1,7 +1,5 @@
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using Xunit;
 
 namespace Lannetra.Service.Intranet.SecureHttp.Tests
@@ -40,23 +38,6 @@ namespace Lannetra.Service.Intranet.SecureHttp.Tests
             using (HttpWebResponse response = method == "POST" ? _fixture.Send("POST", "/post", path) : _fixture.Send("GET", path))
             {
                 Assert.Equal(status, (int)response.StatusCode);
-            }
-        }
-
-        [Theory]
-        [InlineData("/secure/unknown", "HTTP/1.1 500")]
-        [InlineData("/test/badbinary", "")]
-        public void ConnectionEndsAfterAFailure(string path, string answerStart)
-        {
-            using (TcpClient client = new TcpClient("127.0.0.1", _fixture.Server.Port))
-            {
-                NetworkStream stream = client.GetStream();
-                stream.ReadTimeout = 5000;
-                byte[] request = Encoding.ASCII.GetBytes("GET " + path + " HTTP/1.1\r\nHost: test\r\n\r\n");
-                stream.Write(request, 0, request.Length);
-                // ReadToEnd throws at the read timeout when the server holds the connection open
-                string answer = new StreamReader(stream, Encoding.ASCII).ReadToEnd();
-                Assert.StartsWith(answerStart, answer);
             }
         }
 

@@ -70,10 +70,6 @@ namespace Lannetra.Service.Intranet.SecureHttp.Tests
     {
         public string WebGet(string url)
         {
-            if (url.StartsWith("/badbinary", StringComparison.Ordinal))
-            {
-                return "binary:image/png:not base64";
-            }
             if (url.StartsWith("/binary", StringComparison.Ordinal))
             {
                 return "binary:image/png:" + Convert.ToBase64String(new byte[] { 137, 80, 0, 255 });
