@@ -128,8 +128,8 @@ namespace Lannetra.Service.Intranet.SecureHttp
                 List<string> outdated = new List<string>();
                 foreach (string token in _secureChannelDictionary.Keys)
                 {
-                    Encryption good = _secureChannelDictionary[token];
-                    if ((DateTime.Now - good.LastActiveTime).TotalHours > 4.0)
+                    Encryption encryption = _secureChannelDictionary[token];
+                    if ((DateTime.Now - encryption.LastActiveTime).TotalHours > 4.0)
                     {
                         outdated.Add(token);
                     }
@@ -185,9 +185,9 @@ namespace Lannetra.Service.Intranet.SecureHttp
             {
                 return new Uri(WebConnectionString);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                Console.WriteLine(ex2);
+                Console.WriteLine(ex);
                 throw;
             }
         }
@@ -200,8 +200,7 @@ namespace Lannetra.Service.Intranet.SecureHttp
                 string token = Guid.NewGuid().ToString();
                 Encryption encryption = new Encryption(token);
                 _secureChannelDictionary.Add(token, encryption);
-                SecureChannelInfo info = new SecureChannelInfo(token, encryption.PublicKeyModulus, encryption.PublicKeyExponent);
-                return info;
+                return new SecureChannelInfo(token, encryption.PublicKeyModulus, encryption.PublicKeyExponent);
             }
             finally
             {
@@ -337,10 +336,10 @@ namespace Lannetra.Service.Intranet.SecureHttp
                 return "null";
             }
             DataContractJsonSerializer serializer = new DataContractJsonSerializer(something.GetType());
-            using (MemoryStream br = new MemoryStream())
+            using (MemoryStream stream = new MemoryStream())
             {
-                serializer.WriteObject(br, something);
-                return Encoding.UTF8.GetString(br.ToArray());
+                serializer.WriteObject(stream, something);
+                return Encoding.UTF8.GetString(stream.ToArray());
             }
         }
 
@@ -387,10 +386,10 @@ namespace Lannetra.Service.Intranet.SecureHttp
                          WebGetMatch(url, "/{channel}/urlfn/{filename}?url={url}", out parameters))
                 {
                     string channel = parameters["channel"];
-                    Encryption good = _secureChannelDictionary[channel];
+                    Encryption encryption = _secureChannelDictionary[channel];
                     try
                     {
-                        string plainUrl = good.SymmetricDecrypt((parameters["url"]));
+                        string plainUrl = encryption.SymmetricDecrypt(parameters["url"]);
                         string toLog = Regex.Replace(plainUrl, @"password=.*", "password=*****");
                         Log<SecureHttpImpl>.Info(CultureInfo.InvariantCulture,
                             "Forwarding plain URL " + toLog);
@@ -398,7 +397,7 @@ namespace Lannetra.Service.Intranet.SecureHttp
                         if (!content.StartsWith("binary:", StringComparison.Ordinal) &&
                             !content.StartsWith("direct:", StringComparison.Ordinal))
                         {
-                            content = good.SymmetricEncrypt(content);
+                            content = encryption.SymmetricEncrypt(content);
                             content = SerializeToJson(content);
                         }
                     }
@@ -411,7 +410,7 @@ namespace Lannetra.Service.Intranet.SecureHttp
                         Log<SecureHttpImpl>.Error(CultureInfo.InvariantCulture,
                             "Exception while processing request: ", ex);
                         content = "Exception: " + ex.Message;
-                        content = good.SymmetricEncrypt(content);
+                        content = encryption.SymmetricEncrypt(content);
                         content = SerializeToJson(content);
                         throw;
                     }
