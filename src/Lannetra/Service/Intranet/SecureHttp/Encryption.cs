@@ -96,9 +96,7 @@ namespace Lannetra.Service.Intranet.SecureHttp
             _s[i] = _s[j];
             _s[j] = temp;
             int t = (_s[i] + _s[j]) % 256;
-            int k = _s[t];
-            int y = k ^ intchar;
-            cipherBytes.Add((byte)y);
+            cipherBytes.Add((byte)(_s[t] ^ intchar));
         }
 
         internal string SymmetricDecrypt(string cipherText)
@@ -134,8 +132,7 @@ namespace Lannetra.Service.Intranet.SecureHttp
             _s[i] = _s[j];
             _s[j] = temp;
             int t = (_s[i] + _s[j]) % 256;
-            int y = _s[t] ^ cipherBytes[x];
-            return y;
+            return _s[t] ^ cipherBytes[x];
         }
     }
 }

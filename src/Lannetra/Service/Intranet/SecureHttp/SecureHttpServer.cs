@@ -115,8 +115,7 @@ namespace Lannetra.Service.Intranet.SecureHttp {
                     httpListenerContext.Response.StatusCode = 200;
                     httpListenerContext.Response.ContentType = contentType;
                     httpListenerContext.Response.AppendHeader("Access-Control-Allow-Origin", "*");
-                    StreamWriter writer = new StreamWriter(httpListenerContext.Response.OutputStream);
-                    return writer;
+                    return new StreamWriter(httpListenerContext.Response.OutputStream);
                 }
 
                 private static void WriteFailure(HttpListenerContext httpListenerContext) {
