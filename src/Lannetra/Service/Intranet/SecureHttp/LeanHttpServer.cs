@@ -28,7 +28,7 @@ namespace Lannetra.Service.Intranet.SecureHttp
         public void Listen()
         {
             _listener.Start();
-            System.Console.WriteLine("Listening...");
+            Console.WriteLine("Listening...");
             while (true)
             {
                 if (!_listener.IsListening)
@@ -172,7 +172,7 @@ namespace Lannetra.Service.Intranet.SecureHttp
                                     }
                                 }
 
-                                if ((hasNameServer) & (hasGateway) & (!hasDhcp) & (isPingResult))
+                                if (hasNameServer && hasGateway && !hasDhcp && isPingResult)
                                 {
                                     foreach (UnicastIPAddressInformation uni in properties.UnicastAddresses)
                                     {
